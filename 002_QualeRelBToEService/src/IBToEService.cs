@@ -69,6 +69,9 @@ namespace QualeRel.BToE.Service
         Connecting,
         Connected,
         Disconnected,
-        Discovering
+        Discovering,
+        Enabled,
+        Idle,
+        Searching
     }
 }

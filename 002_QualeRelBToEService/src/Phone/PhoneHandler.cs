@@ -12,7 +12,7 @@ using QualeRel.BToE.Service.Phone.Emulators;
 using QualeRel.BToE.Service.Properties;
 using QualeRel.BToE.Service.Util;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace QualeRel.BToE.Service.Phone
 {
@@ -544,6 +544,7 @@ namespace QualeRel.BToE.Service.Phone
     {
         public PairingChangeEventArgs(NetworkStates state, IPEndPoint endPoint, bool manualPairing, DeviceInfo deviceInfo)
         {
+            NetworkState = state;
             switch (state)
             {
                 case NetworkStates.Disabled:
@@ -566,6 +567,7 @@ namespace QualeRel.BToE.Service.Phone
         }
 
         public PairingStates PairingState { get; set; }
+        public NetworkStates NetworkState { get; private set; }
         public bool IsPairedChanged { get; set; }
         public PairingInfo PairingInfo { get; set; }
 

@@ -1,7 +1,7 @@
 using QualeRel.BToE.Service.Dispatcher;
 using QualeRel.BToE.Service.Util;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace QualeRel.BToE.Service.Phone.Actions
 {
@@ -9,7 +9,7 @@ namespace QualeRel.BToE.Service.Phone.Actions
     {
         protected static ILog _log = LogUtil.GetLogger("phoneLog");
 
-        [Microsoft.Practices.Unity.Dependency()]
+        [Unity.Dependency()]
         public PhoneHandler Phone { get; set; }
         public abstract void Execute(ACIPPHeader header, byte[] payload, ConnectionSession session);
 

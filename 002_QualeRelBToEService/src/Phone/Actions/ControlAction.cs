@@ -1,7 +1,7 @@
 using System;
 using QualeRel.BToE.Service.Dispatcher;
 using QualeRel.BToE.Service.Util;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace QualeRel.BToE.Service.Phone.Actions
 {

@@ -2,28 +2,15 @@ using System.Linq;
 using System.Threading;
 using QualeRel.BToE.Service.Util;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace QualeRel.BToE.Service.Phone.Emulators
 {
-    /// <summary>
-    /// Handles control payloads from the client on behalf of the phone; PhoneHandler uses the first
-    /// one whose CanExecute matches.
-    /// </summary>
-    interface IEmulator
-    {
-
-        void Execute(byte[] payload);
-        bool CanExecute(byte[] payload);
-        void Abort();
-        void Reconnect();
-    }
-
     public abstract class BaseEmulator : IEmulator 
     {
         protected static ILog _log = LogUtil.GetLogger("phoneLog");
 
-        [Microsoft.Practices.Unity.Dependency()]
+        [Unity.Dependency()]
         public PhoneHandler Phone { get; set; }
         public abstract bool CanExecute(byte[] payload);
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using QualeRel.BToE.Service.Properties;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace QualeRel.BToE.Service.Phone.Emulators
 {

@@ -1,6 +1,6 @@
 using QualeRel.BToE.Service.Properties;
 using QualeRel.BToE.Service.Util;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace QualeRel.BToE.Service.Phone.Emulators
 {
