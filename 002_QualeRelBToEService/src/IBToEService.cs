@@ -59,7 +59,11 @@ namespace QualeRel.BToE.Service
         [OperationContract]
         bool IsLyncSignedIn();
         
-        [OperationContract]
+        /// <summary>
+        /// One-way: the service calls it when the phone sends, outside any operation of the
+        /// client's, where a two-way callback fails under Mono.
+        /// </summary>
+        [OperationContract(IsOneWay = true)]
         void PcAudioControlMessageRecived(byte[] data);
     }
 

@@ -27,6 +27,12 @@ namespace ServiceTests
             SetSetting("HbIntervalSec", 1);
             SetSetting("GruuIntervalSec", 2);
             SetSetting("TcpReconnectTimeout", 4000);
+            // The bus stand-in plays these USB host requests once on each connect: a HID request
+            // (answered by the HID emulator) and a 41-byte request that is not a heartbeat (sent to the phone).
+            var requests = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllLines(requests, new[] { HidRequest, ForwardedRequest });
+            Environment.SetEnvironmentVariable("BTOE_USB_HOST_REQUESTS", requests);
+            log4net.Config.BasicConfigurator.Configure(Log);
             Service = new BToEService();
             var address = "net.tcp://localhost:" + FreePort() + "/BToEService";
             Host = new ServiceHost(Service);
@@ -42,6 +48,10 @@ namespace ServiceTests
             Proxy.ConnectToNewPort(Phone.Port);
         }
 
+        public const string HidRequest = "A1 01 01 03 00 00 02 00";
+        public const string ForwardedRequest = "21 09 03 02 01 00 21 00 03 C3 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00";
+
+        public TestLog Log { get; } = new TestLog();
         public BToEService Service { get; private set; }
         public ServiceHost Host { get; private set; }
         public IBToEService Proxy { get; private set; }
@@ -76,6 +86,7 @@ namespace ServiceTests
             Thread.Sleep(200);
             Client.Clear();
             ClearPhoneLines();
+            Log.Clear();
         }
 
         public void Pair()
@@ -106,6 +117,36 @@ namespace ServiceTests
             Phone.Dispose();
             Host.Abort();
             Service.Dispatcher.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The service's log (and what the bus stand-in logs through it), to wait on.
+    /// </summary>
+    public class TestLog : log4net.Appender.AppenderSkeleton
+    {
+        private readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
+
+        protected override void Append(log4net.Core.LoggingEvent loggingEvent)
+        {
+            _lines.Add(loggingEvent.RenderedMessage);
+        }
+
+        public void Clear()
+        {
+            string ignored;
+            while (_lines.TryTake(out ignored)) { }
+        }
+
+        public string Saw(string text, int seconds = 10)
+        {
+            string line;
+            var deadline = DateTime.Now.AddSeconds(seconds);
+            while (_lines.TryTake(out line, Math.Max(0, (int)(deadline - DateTime.Now).TotalMilliseconds)))
+            {
+                if (line.Contains(text)) return line;
+            }
+            throw new TimeoutException("the service did not log: " + text);
         }
     }
 
