@@ -91,6 +91,7 @@ namespace LyncPcAudio.LyncApi
             Microsoft.Win32.SystemEvents.SessionSwitch -=
                 SystemEventsSessionSwitch;
             RegisterLyncRegistryMonitorEvents(false);
+            _lyncRegistryMonitor.Stop();
             var client = _currentClient;
             if (client != null)
             {
