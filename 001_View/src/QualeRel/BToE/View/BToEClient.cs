@@ -70,6 +70,7 @@ namespace QualeRel.BToE.View
 
             _restarter.BeforeReset += new EventHandler<ResetEventArgs>(_restarter_BeforeReset);
             _restarter.ExecutePass += new EventHandler<ExecutePassEventArg>(_restarter_ExecutePass);
+            _restarter.Start();
         }
         #endregion
 

@@ -10,7 +10,7 @@ using log4net;
 namespace QualeRel.BToE.View
 {
     /// <summary>
-    /// Restarts the application when paged memory grows past a multiple of its start-up size, and
+    /// Restarts the application when private memory grows past a multiple of its start-up size, and
     /// runs operations with one retry on timeout.
     /// </summary>
     public class Restarter : IDisposable
@@ -33,7 +33,7 @@ namespace QualeRel.BToE.View
         {
             // Baseline taken at construction; with ratio 3 and 40 MB here, the restart triggers at
             // 120 MB.
-            _initialMemory = Process.GetCurrentProcess().PagedMemorySize64;
+            _initialMemory = Process.GetCurrentProcess().PrivateMemorySize64;
             MemMeasurePollInterval = memoryMeasurePollInterval;
             MemoryLimitRatio = memoryLimitRatio;
             OperationTimeout = operationTimeout;
@@ -44,12 +44,12 @@ namespace QualeRel.BToE.View
 
         void _PollingTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            var currentMemory = Process.GetCurrentProcess().PagedMemorySize64;
+            var currentMemory = Process.GetCurrentProcess().PrivateMemorySize64;
             var memoryLimit = MemoryLimitRatio * _initialMemory;
             if (currentMemory >= memoryLimit)
             {
                 _log.Warn("MemoryLimit Reached : " +
-                          "PagedMemorySize64 = " + currentMemory/1024 + "KB, " +
+                          "PrivateMemorySize64 = " + currentMemory/1024 + "KB, " +
                           "MemoryLimitKB = " + memoryLimit/1024 + "KB," +
                           "( MemoryLimitRatio = " + MemoryLimitRatio + ")");
                 // Stopped first so further ticks do not request more restarts while this one
@@ -109,7 +109,7 @@ namespace QualeRel.BToE.View
         public void Start()
         {
             _log.Info("Start() - " +
-                      "PagedMemorySize64 = " + _initialMemory / 1024 + "KB, " +
+                      "PrivateMemorySize64 = " + _initialMemory / 1024 + "KB, " +
                       "MemoryLimitKB = " + MemoryLimitRatio * _initialMemory / 1024 + "KB," +
                       "( MemoryLimitRatio = " + MemoryLimitRatio + ")");
             _PollingTimer.Interval = MemMeasurePollInterval;
@@ -144,8 +144,9 @@ namespace QualeRel.BToE.View
                     _log.Error(
                         string.Format("Operation timeout (Second try - Do restart): action={0}, description={1}",
                                       action.ToString(), description ?? ""));
-                    // Thrown after two timeouts, so the total wait is up to twice
-                    // OperationTimeout.
+                    // Restarts (unless a BeforeReset handler cancels), then throws after two
+                    // timeouts, so the total wait is up to twice OperationTimeout.
+                    Restart(RestartReason.OperationTimeout, description);
                     throw new TimeoutException();
                 }
                 pass = true;
