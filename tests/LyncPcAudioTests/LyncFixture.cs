@@ -74,6 +74,13 @@ namespace LyncPcAudioTests
 
         public void Command(string messageType, string body)
         {
+            // A conversation counts as active once its message is sent (just after the phone got it).
+            var deadline = DateTime.Now.AddSeconds(1);
+            while (DateTime.Now < deadline && Manager.LyncClientManager != null &&
+                   !System.Linq.Enumerable.Any(Manager.LyncClientManager.ConversationHandlerDict.Values, h => h.LastMessageSentTime != default(DateTime)))
+            {
+                Thread.Sleep(20);
+            }
             Manager.LyncPcAudioMessageReceived(Encoding.UTF8.GetBytes(string.Format("<PcAudioMessage MessageType=\"{0}\" Version=\"1\">{1}</PcAudioMessage>", messageType, body)));
         }
 
