@@ -62,19 +62,12 @@ namespace ServiceTests
         /// <summary>Waits for the phone to print a line containing the text; earlier lines are consumed.</summary>
         public string PhoneSaw(string text, int seconds = 10)
         {
-            string line;
-            var deadline = DateTime.Now.AddSeconds(seconds);
-            while (PhoneLines.TryTake(out line, Math.Max(0, (int)(deadline - DateTime.Now).TotalMilliseconds)))
-            {
-                if (line.Contains(text)) return line;
-            }
-            throw new TimeoutException("the phone did not print: " + text);
+            return Waiting.Take(PhoneLines, line => line.Contains(text), seconds, "the phone did not print: " + text);
         }
 
         public void ClearPhoneLines()
         {
-            string ignored;
-            while (PhoneLines.TryTake(out ignored)) { }
+            Waiting.Clear(PhoneLines);
         }
 
         /// <summary>Each test starts from a disabled service and a listening phone.</summary>
@@ -134,19 +127,33 @@ namespace ServiceTests
 
         public void Clear()
         {
-            string ignored;
-            while (_lines.TryTake(out ignored)) { }
+            Waiting.Clear(_lines);
         }
 
         public string Saw(string text, int seconds = 10)
         {
-            string line;
+            return Waiting.Take(_lines, line => line.Contains(text), seconds, "the service did not log: " + text);
+        }
+    }
+
+    public static class Waiting
+    {
+        /// <summary>The next item that matches within the time; items before it are consumed.</summary>
+        public static T Take<T>(BlockingCollection<T> items, Func<T, bool> match, int seconds, string failure)
+        {
+            T item;
             var deadline = DateTime.Now.AddSeconds(seconds);
-            while (_lines.TryTake(out line, Math.Max(0, (int)(deadline - DateTime.Now).TotalMilliseconds)))
+            while (items.TryTake(out item, Math.Max(0, (int)(deadline - DateTime.Now).TotalMilliseconds)))
             {
-                if (line.Contains(text)) return line;
+                if (match(item)) return item;
             }
-            throw new TimeoutException("the service did not log: " + text);
+            throw new TimeoutException(failure);
+        }
+
+        public static void Clear<T>(BlockingCollection<T> items)
+        {
+            T ignored;
+            while (items.TryTake(out ignored)) { }
         }
     }
 
@@ -183,20 +190,13 @@ namespace ServiceTests
 
         public void Clear()
         {
-            StateDC ignored;
-            while (_states.TryTake(out ignored)) { }
+            Waiting.Clear(_states);
         }
 
         /// <summary>The next state that matches; states before it are consumed.</summary>
         public StateDC Next(Func<StateDC, bool> match, int seconds = 10)
         {
-            StateDC state;
-            var deadline = DateTime.Now.AddSeconds(seconds);
-            while (_states.TryTake(out state, Math.Max(0, (int)(deadline - DateTime.Now).TotalMilliseconds)))
-            {
-                if (match(state)) return state;
-            }
-            throw new TimeoutException("no matching state");
+            return Waiting.Take(_states, match, seconds, "no matching state");
         }
     }
 }
